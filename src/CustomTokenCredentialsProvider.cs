@@ -62,15 +62,14 @@ namespace Brimeto.Identity.OAuth.AuthCode
             this.AccessToken = null;
 
             var refreshToken = this.RefreshToken;
-            // Only null triggers the cache lookup; an empty stored refresh token skips both the
-            // cache and the refresh, leaving the request header unchanged.
-            if (refreshToken == null)
+            // A null or empty stored refresh token counts as none: the cache is looked up instead.
+            if (string.IsNullOrEmpty(refreshToken))
             {
                 var cachedItem = this.authContext.TokenCache?.ReadItems().FirstOrDefault();
                 if (cachedItem == null)
                 {
                     // This sign-in sets the header and stores new tokens; refreshToken stays null
-                    // here, so the refresh step below is skipped.
+                    // or empty here, so the refresh step below is skipped.
                     await AuthorizeAsync(request).ConfigureAwait(false);
                 }
                 else
