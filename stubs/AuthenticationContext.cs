@@ -59,7 +59,7 @@ namespace Brimeto.Identity
 
         public Task<AuthenticationResult> AcquireTokenByRefreshTokenAsync(string refreshToken)
         {
-            if (refreshToken == null || !this.refreshTokens.Remove(refreshToken))
+            if (!this.refreshTokens.Remove(refreshToken))
             {
                 throw new InvalidOperationException("invalid_grant: the refresh token is unknown or already redeemed.");
             }
