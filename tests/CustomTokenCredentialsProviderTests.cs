@@ -33,6 +33,8 @@ namespace Brimeto.Identity.OAuth.AuthCode.Tests
             var context = AuthCodeCredentialsProviderTests.NewContext(new TokenCache());
             var held = await context.AcquireTokenAsync(new InteractiveAuthenticationRequest());
             var provider = new CustomTokenCredentialsProvider(context, held.AccessToken, held.RefreshToken);
+
+            // A later sign-in fills the cache with another pair; the stored refresh token comes first.
             await context.AcquireTokenAsync(new InteractiveAuthenticationRequest());
             var request = new HttpRequestMessage();
 
