@@ -66,10 +66,11 @@ namespace Brimeto.Identity.OAuth.AuthCode
             if (string.IsNullOrEmpty(refreshToken))
             {
                 var cachedItem = this.authContext.TokenCache?.ReadItems().FirstOrDefault();
-                if (cachedItem == null)
+                if (string.IsNullOrEmpty(cachedItem?.RefreshToken))
                 {
-                    // This sign-in sets the header and stores new tokens; refreshToken stays null
-                    // or empty here, so the refresh step below is skipped.
+                    // With no cached item, or one without a refresh token, this sign-in sets the header
+                    // and stores new tokens; refreshToken stays null or empty here, so the refresh step
+                    // below is skipped.
                     await AuthorizeAsync(request).ConfigureAwait(false);
                 }
                 else
