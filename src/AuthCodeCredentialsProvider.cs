@@ -47,7 +47,6 @@ namespace Brimeto.Identity.OAuth.AuthCode
             // to full sign-in instead of refresh.
             var cachedItem = this.authContext.TokenCache?.ReadItems().FirstOrDefault();
             if (cachedItem == null)
-
             {
                 await AuthorizeAsync(request).ConfigureAwait(false);
             }
