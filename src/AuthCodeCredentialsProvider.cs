@@ -71,7 +71,7 @@ namespace Brimeto.Identity.OAuth.AuthCode
             // would make Contains throw.
             if (this.authContext.ClientCredential != null && this.authContext.ClientCredential.Name != null && !this.AuthenticationRequest.Scope.Contains(this.authContext.ClientCredential.Name))
             {
-                this.AuthenticationRequest.Scope = "openid " + string.Join(" ", this.authContext.ClientCredential.Name);
+                this.AuthenticationRequest.Scope = "openid " + this.authContext.ClientCredential.Name;
             }
         }
     }

@@ -100,7 +100,7 @@ namespace Brimeto.Identity.OAuth.AuthCode
 
             if (this.authContext.ClientCredential != null && this.authContext.ClientCredential.Name != null && !this.AuthenticationRequest.Scope.Contains(this.authContext.ClientCredential.Name))
             {
-                this.AuthenticationRequest.Scope = "openid " + string.Join(" ", this.authContext.ClientCredential.Name);
+                this.AuthenticationRequest.Scope = "openid " + this.authContext.ClientCredential.Name;
             }
         }
     }
